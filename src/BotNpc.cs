@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using MelonLoader;
 using UnityEngine;
 using Il2CppSLZ.Marrow;
-using Il2CppSLZ.Marrow.Intelligence;
-using Il2CppSLZ.Marrow.Data;
 using Il2CppSLZ.VRMK;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;

@@ -14,10 +14,7 @@ using BoneLib . BoneMenu ;
 using BoneLib . Notifications ;
 using Il2CppSLZ . Marrow ;
 using Il2CppSLZ . Marrow . Audio ;
-using Il2CppSLZ . Marrow . AI ;
-using Il2CppSLZ . Marrow . Pool ;
 using Il2CppSLZ . Marrow . Warehouse ;
-using Il2CppSLZ . Marrow . Zones ;
 using MelonLoader ;
 using UnityEngine ;
 using UnityEngine . AI ;
@@ -744,7 +741,7 @@ public class Main : MelonMod {
 				return ;
 			}
 
-			var size = Settings . SpeechQualityPref . Value == SpeechQuality . Accurate ? "~200 MB" : "~70 MB" ;
+			var size = Settings . SpeechQualityPref . Value == SpeechQuality . Best ? "~200 MB" : "~70 MB" ;
 			Menu . DisplayDialog ( "Download Whisper?" , "Downloads the offline speech recognition (" + size + ") from GitHub + HuggingFace into UserData/NPCVoiceLines/_Whisper. Only once." , null , ( ) => {
 				Notify ( "Downloading... (check Status)" , NotificationType . Information ) ;
 				// Runs on the download thread, so it only sets the flag that OnUpdate reads.

@@ -8,7 +8,6 @@ using LabFusion.Utilities;
 using LabFusion.MonoBehaviours;
 using MelonLoader;
 using UnityEngine;
-using Il2CppInterop.Runtime.Attributes;
 
 namespace NpcVoiceMod
 {

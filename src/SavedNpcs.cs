@@ -60,10 +60,10 @@ namespace NpcVoiceMod
                     // Lines without exactly seven fields are skipped.
                     if (p.Length != 7) continue;
                     NpcPreset preset;
-                    // A preset name the enum does not know maps to Base for "Cashier" or "Guard",
-                    // and to Walking for anything else.
+                    // A preset name the enum does not know maps to Shopkeeper for "Cashier" or "Guard",
+                    // and to Pedestrian for anything else.
                     if (!System.Enum.TryParse(p[2], out preset))
-                        preset = p[2] == "Cashier" || p[2] == "Guard" ? NpcPreset.Base : NpcPreset.Walking;
+                        preset = p[2] == "Cashier" || p[2] == "Guard" ? NpcPreset.Shopkeeper : NpcPreset.Pedestrian;
                     list.Add(new Entry
                     {
                         Barcode = p[0], Title = p[1], Preset = preset,

@@ -323,7 +323,7 @@ namespace NpcVoiceMod
         }
 
         /// <summary>Which avatar this one gets voice lines from - null if it doesn't borrow from anyone.</summary>
-        public static ValueTuple<string, string>? GetLink(string barcode)
+        public static (string Barcode, string Title)? GetLink(string barcode)
         {
             LoadLinks();
             ValueTuple<string, string> t;
@@ -369,7 +369,7 @@ namespace NpcVoiceMod
         /// <summary>
         /// Every avatar folder that has at least one line, with its barcode and title - for the "use lines of" dropdown.
         /// </summary>
-        public static List<ValueTuple<string, string, int>> AvatarsWithLines()
+        public static List<(string Barcode, string Title, int Count)> AvatarsWithLines()
         {
             List<ValueTuple<string, string, int>> list = new List<ValueTuple<string, string, int>>();
             try
