@@ -99,6 +99,9 @@ namespace Host
             }
         }
 
+        /// <summary>Everything printed since the start.</summary>
+        public string Output { get { lock (_captured) return _captured.ToString(); } }
+
         /// <summary>Runs one command and returns what was printed meanwhile.</summary>
         public string Run(string line)
         {
