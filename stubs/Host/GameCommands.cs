@@ -1,13 +1,88 @@
 // The host's game commands: the player, the level's ground, NPC rigs, guns, hits, microphone.
+using System;
+using System.Globalization;
+using System.Linq;
+using Il2CppSLZ.Marrow;
+using UnityEngine;
+
 namespace Host
 {
     public partial class Interpreter
     {
+        const string GameHelp = @"
+  avatar BARCODE | move X Z | turn YAW [PITCH] | hand left|right X Y Z | hand left|right off   (the player)
+  ground NAME X1 Z1 X2 Z2 | npcs | grab N | gun hold | gun drop | hit N DAMAGE [TYPE]
+  mic FILE.wav | mic off";
+
+        static RigManager PlayerRig => BoneLib.Player.RigManager;
+        static OpenControllerRig PlayerControls => (OpenControllerRig)PlayerRig.ControllerRig;
+
+        static RigManager[] Npcs() => StandIn.Rigs.All().Where(r => r != PlayerRig).ToArray();
+
+        static RigManager Npc(string n)
+        {
+            var all = Npcs();
+            int i = int.Parse(n);
+            if (i < 0 || i >= all.Length) throw new InvalidOperationException($"no NPC {i} (npcs lists them)");
+            return all[i];
+        }
+
+        static string V(Vector3 v) => v.ToString();
+
         bool GameCommand(string cmd, string rest)
         {
+            var a = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             switch (cmd)
             {
-                default: return false;
+                case "avatar":
+                    Print(StandIn.Rigs.SetPlayerAvatar(rest) ? "[Host] you are now " + PlayerRig.avatar.name : "[Host] no avatar " + rest);
+                    return true;
+                case "move":
+                    PlayerRig.Teleport(new Vector3(F(a[0]), 0, F(a[1])), true);
+                    Print("[Host] you stand at " + V(PlayerRig.transform.position));
+                    return true;
+                case "turn":
+                    PlayerControls.vrRoot.rotation = Quaternion.Euler(0, F(a[0]), 0);
+                    PlayerControls.headset.localRotation = Quaternion.Euler(a.Length > 1 ? F(a[1]) : 0, 0, 0);
+                    StandIn.Rigs.PlaceBody(PlayerRig);
+                    Print("[Host] you look along " + V(BoneLib.Player.Head.forward));
+                    return true;
+                case "hand":
+                    SetHand(a[0] == "left", a.Length > 3 ? new Vector3(F(a[1]), F(a[2]), F(a[3])) : (Vector3?)null);
+                    return true;
+                case "npcs":
+                    ListNpcs();
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        void SetHand(bool left, Vector3? at)
+        {
+            var c = left ? PlayerControls.leftController : PlayerControls.rightController;
+            if (at != null) c.transform.position = at.Value;
+            else c.transform.localPosition = new Vector3(left ? -0.25f : 0.25f, 0.9f, 0.15f);
+            StandIn.Rigs.PlaceBody(PlayerRig);
+            Print($"[Host] {(left ? "left" : "right")} hand at " + V(c.transform.position));
+        }
+
+        void ListNpcs()
+        {
+            var all = Npcs();
+            Print($"[Host] {all.Length} NPC rigs");
+            for (int i = 0; i < all.Length; i++)
+            {
+                var rm = all[i];
+                var ocr = (OpenControllerRig)rm.ControllerRig;
+                var voice = rm.physicsRig.m_head.GetComponentsInChildren<AudioSource>(true).FirstOrDefault(s => s.isPlaying);
+                var jaw = rm.avatar != null ? rm.avatar.animator.Jaw : null;
+                Print(
+                    $"[Host] NPC {i}: {rm.name} avatar '{(rm.avatar != null ? rm.avatar.name : "default body")}' at {V(rm.transform.position)} yaw {ocr.vrRoot.eulerAngles.y:0} " +
+                    $"ragdoll {(rm.physicsRig.IsRagdoll ? "yes" : "no")} stick ({rm.ControllerRig.leftController._thumbstickAxis.x:0.00}, {rm.ControllerRig.leftController._thumbstickAxis.y:0.00}) " +
+                    $"head {V(ocr.headset.localPosition)} look {V(ocr.headset.localEulerAngles)} " +
+                    $"left hand {V(rm.ControllerRig.leftController.transform.localPosition)} right hand {V(rm.ControllerRig.rightController.transform.localPosition)} " +
+                    $"jaw {(jaw != null ? jaw.localEulerAngles.x : 0f):0.0} voice {(voice != null ? "'" + voice.clip.name + "'" : "silent")}");
             }
         }
     }

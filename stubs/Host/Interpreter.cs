@@ -40,6 +40,7 @@ namespace Host
         public void Start()
         {
             StandIn.World.Out = _out;
+            CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
             if (_options.TryGetValue("seed", out var seed)) StandIn.World.Seed(int.Parse(seed));
             MelonLoader.Utils.MelonEnvironment.UserDataDirectory = Path.GetFullPath(Option("userdata", "UserData"));
             Directory.CreateDirectory(MelonLoader.Utils.MelonEnvironment.UserDataDirectory);
@@ -119,11 +120,14 @@ namespace Host
             Print("> " + line);
             var parts = line.Split(' ', 2);
             string cmd = parts[0].ToLowerInvariant(), rest = parts.Length > 1 ? parts[1].Trim() : "";
+            var page = Menu.CurrentPage;
             try
             {
                 if (!Command(cmd, rest)) Print("[Host] unknown command '" + cmd + "' (help lists them)");
             }
             catch (Exception e) { Print("[Host] error: " + e.Message); }
+            // A page the mod opened by itself is shown, as the game's menu would show it.
+            if (Menu.CurrentPage != page && cmd is not ("open" or "back")) ShowPage();
             return !_quit;
         }
 
@@ -133,7 +137,7 @@ namespace Host
         {
             switch (cmd)
             {
-                case "help": Print(Help); return true;
+                case "help": Print(Help + GameHelp); return true;
                 case "menu": ShowPage(); return true;
                 case "open": Menu.OpenPage(FindElement<PageLinkElement>(rest).Page); ShowPage(); return true;
                 case "back": if (Menu.CurrentPage.Parent != null) Menu.OpenPage(Menu.CurrentPage.Parent); ShowPage(); return true;
