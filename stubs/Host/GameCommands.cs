@@ -1,6 +1,8 @@
 // The host's game commands: the player, the level's ground, NPC rigs, guns, hits, microphone.
 using System;
 using System.Globalization;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Linq;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
@@ -50,6 +52,9 @@ namespace Host
                 case "hand":
                     SetHand(a[0] == "left", a.Length > 3 ? new Vector3(F(a[1]), F(a[2]), F(a[3])) : (Vector3?)null);
                     return true;
+                case "mic":
+                    SetMicrophone(rest == "off" ? null : Path.GetFullPath(rest));
+                    return true;
                 case "npcs":
                     ListNpcs();
                     return true;
@@ -65,6 +70,49 @@ namespace Host
             else c.transform.localPosition = new Vector3(left ? -0.25f : 0.25f, 0.9f, 0.15f);
             StandIn.Rigs.PlaceBody(PlayerRig);
             Print($"[Host] {(left ? "left" : "right")} hand at " + V(c.transform.position));
+        }
+
+        [DllImport("winmm.dll")] static extern void StandInSetMicInput(string wavPath);
+
+        /// <summary>The microphone input for both stand-in devices: Unity's and winmm's.</summary>
+        void SetMicrophone(string wav)
+        {
+            float[] mono = null;
+            int rate = 0;
+            if (wav != null) mono = ReadWav(wav, out rate);
+            UnityEngine.Microphone.SetInput(mono, rate);
+            try { StandInSetMicInput(wav); } catch (DllNotFoundException) { Print("[Host] winmm stand-in not built: the speech microphone stays silent"); }
+            Print(wav == null ? "[Host] microphone off" : $"[Host] microphone plays {wav} ({(float)mono.Length / rate:0.00} s)");
+        }
+
+        /// <summary>A 16-bit PCM WAV, mixed to mono.</summary>
+        static float[] ReadWav(string path, out int rate)
+        {
+            using var r = new BinaryReader(File.OpenRead(path));
+            r.ReadBytes(12);
+            int channels = 1; rate = 16000;
+            while (true)
+            {
+                string id = new string(r.ReadChars(4));
+                int size = r.ReadInt32();
+                if (id == "fmt ")
+                {
+                    r.ReadInt16(); channels = r.ReadInt16(); rate = r.ReadInt32();
+                    r.ReadBytes(size - 8);
+                }
+                else if (id == "data")
+                {
+                    var mono = new float[size / 2 / channels];
+                    for (int i = 0; i < mono.Length; i++)
+                    {
+                        float sum = 0;
+                        for (int c = 0; c < channels; c++) sum += r.ReadInt16() / 32768f;
+                        mono[i] = sum / channels;
+                    }
+                    return mono;
+                }
+                else r.ReadBytes(size + (size & 1));
+            }
         }
 
         void ListNpcs()
