@@ -55,6 +55,25 @@ namespace Host
                 case "mic":
                     SetMicrophone(rest == "off" ? null : Path.GetFullPath(rest));
                     return true;
+                case "ground":
+                    AddGround(a[0], F(a[1]), F(a[2]), F(a[3]), F(a[4]));
+                    return true;
+                case "grab":
+                    BoneLib.Hooking.FireGrabObject(Npc(a[0]).physicsRig.m_pelvis.gameObject, BoneLib.Player.RightHand);
+                    Print("[Host] you grab NPC " + a[0]);
+                    return true;
+                case "gun":
+                    HoldGun(a[0] == "hold");
+                    return true;
+                case "hit":
+                    var attack = new Il2CppSLZ.Marrow.Combat.Attack
+                    {
+                        damage = F(a[1]), origin = BoneLib.Player.Head.position,
+                        attackType = (Il2CppSLZ.Marrow.Combat.AttackType)(a.Length > 2 ? byte.Parse(a[2]) : 0)
+                    };
+                    Print($"[Host] you hit NPC {a[0]} for {attack.damage} ({attack.attackType})");
+                    Npc(a[0]).physicsRig.m_pelvis.GetComponent<PlayerDamageReceiver>().ReceiveAttack(attack);
+                    return true;
                 case "npcs":
                     ListNpcs();
                     return true;
@@ -70,6 +89,44 @@ namespace Host
             else c.transform.localPosition = new Vector3(left ? -0.25f : 0.25f, 0.9f, 0.15f);
             StandIn.Rigs.PlaceBody(PlayerRig);
             Print($"[Host] {(left ? "left" : "right")} hand at " + V(c.transform.position));
+        }
+
+        /// <summary>A flat ground piece on y = 0; its object and materials carry the name.</summary>
+        void AddGround(string name, float x1, float z1, float x2, float z2)
+        {
+            var go = new GameObject(name);
+            var c = go.AddComponent<Collider>();
+            c.Min = new Vector3(Math.Min(x1, x2), 0, Math.Min(z1, z2));
+            c.Max = new Vector3(Math.Max(x1, x2), 0, Math.Max(z1, z2));
+            c.sharedMaterial = new PhysicMaterial(name);
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(name);
+            Print($"[Host] ground '{name}' from {V(c.Min)} to {V(c.Max)}");
+        }
+
+        GameObject _gun;
+
+        /// <summary>A gun in the player's right hand, its fire point aimed where the head looks.</summary>
+        void HoldGun(bool hold)
+        {
+            if (_gun) UnityEngine.Object.Destroy(_gun);
+            BoneLib.Player.RightHand.DetachObject();
+            if (hold)
+            {
+                _gun = new GameObject("Gun");
+                var fire = new GameObject("FirePoint");
+                fire.transform.SetParent(_gun.transform, false);
+                _gun.AddComponent<Gun>().firePointTransform = fire.transform;
+                BoneLib.Player.RightHand.Held = _gun;
+                AimGun();
+            }
+            Print(hold ? "[Host] you hold a gun, aimed along " + V(BoneLib.Player.Head.forward) : "[Host] you drop the gun");
+        }
+
+        void AimGun()
+        {
+            if (!_gun || BoneLib.Player.RightHand.Held != _gun) return;
+            _gun.transform.position = BoneLib.Player.RightHand.transform.position;
+            _gun.transform.rotation = BoneLib.Player.Head.rotation;
         }
 
         [DllImport("winmm.dll")] static extern void StandInSetMicInput(string wavPath);

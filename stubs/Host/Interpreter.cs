@@ -25,7 +25,7 @@ namespace Host
         bool _quit;
         readonly Stopwatch _clock = new();
 
-        /// <summary>Options: --userdata DIR, --avatars FILE, --avatar BARCODE, --seed N, --fast (no waiting for real time).</summary>
+        /// <summary>Options: --userdata DIR, --avatars FILE, --avatar BARCODE, --seed N, --fast (no waiting for real time), --lobby host:PORT|join:PORT.</summary>
         public Interpreter(string[] args, TextWriter output)
         {
             for (int i = 0; i < args.Length; i++)
@@ -67,8 +67,16 @@ namespace Host
             BoneLib.Hooking.FireWarehouseReady();
         }
 
-        partial void StartLobby();
-        partial void FrameExtras();
+        /// <summary>--lobby host:PORT or --lobby join:PORT: LabFusion is there, and this player is in a lobby.</summary>
+        void StartLobby()
+        {
+            if (!_options.TryGetValue("lobby", out var lobby)) return;
+            var fusion = new LabFusion.FusionMelon { Info = new MelonInfoAttribute(typeof(LabFusion.FusionMelon), "LabFusion", "1.0.0", "stand-in") };
+            MelonBase.RegisteredMelons.Add(fusion);
+            var p = lobby.Split(':');
+            if (p[0] == "host") LabFusion.Network.Lobby.Host(int.Parse(p[1]));
+            else LabFusion.Network.Lobby.Join(int.Parse(p[1]));
+        }
 
         void Print(string s) => StandIn.World.Print(s);
 
@@ -78,7 +86,8 @@ namespace Host
             float real = Fast ? FrameTime : (float)_clock.Elapsed.TotalSeconds - Time.realtimeSinceStartup;
             StandIn.World.AdvanceTime(FrameTime, Math.Max(0f, real));
             StandIn.World.RunQueued();
-            FrameExtras();
+            AimGun();
+            LabFusion.Network.Lobby.Pump();
             StandIn.Rigs.Frame(FrameTime);
             _mod.OnUpdate();
             MelonCoroutines.Step();
@@ -146,7 +155,7 @@ namespace Host
                 case "yes": case "no": Menu.Answer(cmd == "yes"); return true;
                 case "level": LoadLevel(rest); return true;
                 case "wait": Wait(F(rest)); return true;
-                case "quit": _mod.OnApplicationQuit(); _quit = true; Print("[Host] quit"); return true;
+                case "quit": _mod.OnApplicationQuit(); LabFusion.Network.Lobby.Close(); _quit = true; Print("[Host] quit"); return true;
                 default: return GameCommand(cmd, rest);
             }
         }
