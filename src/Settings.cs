@@ -29,6 +29,7 @@ namespace NpcVoiceMod
         public static MelonPreferences_Entry<string> ListenMic;
         public static MelonPreferences_Entry<float> MicSensitivity;
         public static MelonPreferences_Entry<string> DefaultVoice;
+        public static MelonPreferences_Entry<string> DownloadMirror;
 
         /// <summary>
         /// Call this once, before anything uses the entries. CreateEntry hands back the value
@@ -74,6 +75,7 @@ namespace NpcVoiceMod
             ListenMic = Cat.CreateEntry("ListenMicrophone", "");
             MicSensitivity = Cat.CreateEntry("MicSensitivity", 1f);
             DefaultVoice = Cat.CreateEntry("DefaultVoiceForAvatarsWithoutLines", "");
+            DownloadMirror = Cat.CreateEntry("SpeechDownloadMirror", "");
         }
 
         /// <summary>

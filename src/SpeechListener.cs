@@ -226,6 +226,8 @@ namespace NpcVoiceMod
 
         static async System.Threading.Tasks.Task DownloadFile(System.Net.Http.HttpClient http, string url, string path, string what)
         {
+            // A mirror set in the preferences (scheme and host) takes the place of GitHub's and HuggingFace's.
+            if (!string.IsNullOrEmpty(Settings.DownloadMirror.Value)) url = Settings.DownloadMirror.Value.TrimEnd('/') + new Uri(url).AbsolutePath;
             using (var resp = await http.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead))
             {
                 resp.EnsureSuccessStatusCode();

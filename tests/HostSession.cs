@@ -50,7 +50,7 @@ namespace NpcVoiceMod.Tests
             return all;
         }
 
-        public void Dispose() => Run("quit");
+        public void Dispose() => Run("mic off", "quit");   // the speech microphone is one per process
 
         sealed class SessionContext : AssemblyLoadContext
         {

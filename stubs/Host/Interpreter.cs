@@ -112,13 +112,19 @@ namespace Host
         /// <summary>Everything printed since the start.</summary>
         public string Output { get { lock (_captured) return _captured.ToString(); } }
 
-        /// <summary>Runs one command and returns what was printed meanwhile.</summary>
+        int _reported = -1;
+
+        /// <summary>Runs one command and returns what was printed since the last one returned (other threads print too).</summary>
         public string Run(string line)
         {
-            int from;
-            lock (_captured) from = _captured.Length;
+            lock (_captured) if (_reported < 0) _reported = _captured.Length;
             Execute(line);
-            lock (_captured) return _captured.ToString(from, _captured.Length - from);
+            lock (_captured)
+            {
+                var s = _captured.ToString(_reported, _captured.Length - _reported);
+                _reported = _captured.Length;
+                return s;
+            }
         }
 
         /// <summary>Runs one command; false once the host has quit.</summary>
