@@ -56,7 +56,8 @@ namespace Host
             _mod.Info = info;
             _mod.LoggerInstance = new MelonLogger.Instance(info.Name);
             MelonBase.RegisteredMelons.Add(_mod);
-            StartLobby();
+            if (_options.ContainsKey("lobby"))
+                MelonBase.RegisteredMelons.Add(new LabFusion.FusionMelon { Info = new MelonInfoAttribute(typeof(LabFusion.FusionMelon), "LabFusion", "1.0.0", "stand-in") });
             new HarmonyLib.Harmony("host." + info.Name + "." + Guid.NewGuid()).PatchAll(asm);
             Print($"[Host] loaded {info.Name} {info.Version}; UserData is {MelonLoader.Utils.MelonEnvironment.UserDataDirectory}");
             _mod.OnInitializeMelon();
@@ -65,14 +66,14 @@ namespace Host
             Frame();
             StandIn.Rigs.SetReady();
             BoneLib.Hooking.FireWarehouseReady();
+            StartLobby();
         }
 
-        /// <summary>--lobby host:PORT or --lobby join:PORT: LabFusion is there, and this player is in a lobby.</summary>
+        /// <summary>--lobby host:PORT or --lobby join:PORT: LabFusion is listed (above) and, once the
+        /// game is up, as a player would from the game's menu, this player hosts or joins a lobby.</summary>
         void StartLobby()
         {
             if (!_options.TryGetValue("lobby", out var lobby)) return;
-            var fusion = new LabFusion.FusionMelon { Info = new MelonInfoAttribute(typeof(LabFusion.FusionMelon), "LabFusion", "1.0.0", "stand-in") };
-            MelonBase.RegisteredMelons.Add(fusion);
             var p = lobby.Split(':');
             if (p[0] == "host") LabFusion.Network.Lobby.Host(int.Parse(p[1]));
             else LabFusion.Network.Lobby.Join(int.Parse(p[1]));

@@ -165,7 +165,13 @@ namespace LabFusion.Network
         public string Handler = "";
         public byte[] Data = new byte[0];
 
-        public void Write(BinaryWriter w) { w.Write(Kind); w.Write(From); w.Write(To); w.Write(Handler); w.Write(Data.Length); w.Write(Data); w.Flush(); }
+        /// <summary>Sends the packet in one write (no delay waiting for more small pieces).</summary>
+        public void Write(BinaryWriter w)
+        {
+            var ms = new MemoryStream();
+            using (var b = new BinaryWriter(ms)) { b.Write(Kind); b.Write(From); b.Write(To); b.Write(Handler); b.Write(Data.Length); b.Write(Data); }
+            w.Write(ms.ToArray()); w.Flush();
+        }
         public static Packet Read(BinaryReader r)
             => new Packet { Kind = r.ReadByte(), From = r.ReadByte(), To = r.ReadByte(), Handler = r.ReadString(), Data = r.ReadBytes(r.ReadInt32()) };
     }
@@ -197,10 +203,12 @@ namespace LabFusion.Network
                 {
                     TcpClient c;
                     try { c = _listener.AcceptTcpClient(); } catch { return; }
+                    c.NoDelay = true;
                     byte id = next++;
                     var w = new BinaryWriter(c.GetStream());
+                    // The welcome goes first: once listed, the peer also gets what the main thread sends.
+                    new Packet { Kind = Packet.Welcome, To = id }.Write(w);
                     lock (_peers) _peers[id] = w;
-                    lock (w) new Packet { Kind = Packet.Welcome, To = id }.Write(w);
                     _inbox.Enqueue(new Packet { Kind = Packet.Joined, From = id });
                     Listen(c, id);
                 }
@@ -211,7 +219,7 @@ namespace LabFusion.Network
         /// <summary>Joins the lobby hosted on the loopback port; the id arrives with the welcome.</summary>
         public static void Join(int port)
         {
-            var c = new TcpClient();
+            var c = new TcpClient { NoDelay = true };
             c.Connect(IPAddress.Loopback, port);
             Port = port;
             var r = new BinaryReader(c.GetStream());
@@ -243,7 +251,7 @@ namespace LabFusion.Network
                         lock (kv.Value) p.Write(kv.Value);
         }
 
-        /// <summary>Host side: handles what arrived, on the main thread, once a frame.</summary>
+        /// <summary>Handles what arrived, on the main thread, once a frame (the host program calls it).</summary>
         public static void Pump()
         {
             while (_inbox.TryDequeue(out var p))
