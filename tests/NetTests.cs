@@ -36,7 +36,7 @@ namespace NpcVoiceMod.Tests
             // Player 0 spawns a walking Ford and steps away before it greets; then player 1 joins.
             using var h0 = Player(Lines.Give("Ford", "Greeting", "Pain"), "host:0");
             h0.Run("press Spawn NPC", "wait 0.3", "move 0 -25", "wait 1");
-            using var h1 = Player(Lines.Give("Ford", "Greeting"), "join:" + Regex.Match(h0.Output0, @"127\.0\.0\.1:(\d+)").Groups[1].Value);
+            using var h1 = Player(Speech.Installed(Lines.Give("Ford", "Greeting"), SpeechRules.Program), "join:" + Regex.Match(h0.Output0, @"127\.0\.0\.1:(\d+)").Groups[1].Value);
             Assert.Contains("player 0 spawned 'Ford' – creating copy", Both(h0, h1, 2).Item2);
             float walked = 0;
             var last = NpcRig.List(h0).Single();
@@ -58,6 +58,14 @@ namespace NpcVoiceMod.Tests
             Assert.Contains("Greeting 'Greeting' (touched)", s0);
             Assert.Contains("plays 'Greeting'", s1);
             Assert.DoesNotContain("downloading", s1);
+
+            // Player 1 talks to the copy: the owner's Ford answers.
+            File.WriteAllText(Path.Combine(h1.UserData, "NPCVoiceLines", "_Whisper", "bin", "heard.txt"), "Hello\n");
+            var near = NpcRig.List(h1).Single();
+            s0 = h1.Run(FormattableString.Invariant($"move {near.X} {near.Z - 1.5f}"), "mic " + Wavs.Tone(0.3f, 0.6f));
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); !s0.Contains("(you said: Hello)") && clock.Elapsed.TotalSeconds < 15;)
+            { s0 += Both(h0, h1, 0.1f).Item1; System.Threading.Thread.Sleep(50); }
+            Assert.Contains("Ford: no Answer_Hello lines (you said: Hello)", s0);
 
             // Hits: the owner's Ford is hurt; player 1 downloads the Pain line once, then plays it from _Received.
             h1.Run("hit 0 25");

@@ -9,7 +9,7 @@ namespace NpcVoiceMod.Tests
     public class SpeechRules
     {
         /// <summary>The test's own speech program: prints heard.txt beside it, {bytes} being the size of the WAV it was given.</summary>
-        const string Program = "#!/bin/sh\nwhile [ $# -gt 0 ]; do [ \"$1\" = -f ] && f=$2; shift; done\nsed \"s/{bytes}/$(stat -c %s \"$f\")/\" \"$(dirname \"$0\")/heard.txt\"\n";
+        internal const string Program = "#!/bin/sh\nwhile [ $# -gt 0 ]; do [ \"$1\" = -f ] && f=$2; shift; done\nsed \"s/{bytes}/$(stat -c %s \"$f\")/\" \"$(dirname \"$0\")/heard.txt\"\n";
 
         static HostSession Listening(out string heardFile, params string[] setup)
         {
