@@ -23,7 +23,7 @@ typedef struct { char *lpData; uint32_t dwBufferLength, dwBytesRecorded; void *d
 typedef struct {
     pthread_t thread;
     pthread_mutex_t lock;
-    int started, closing, gen;
+    int started, gen;
     WAVEHDR *queue[MAX_QUEUE];
     int count;
     int16_t *input;           /* the current input at 16 kHz, or NULL */
@@ -48,7 +48,7 @@ void StandInSetMicInput(const char *path)
 
 static uint32_t u32(const unsigned char *p) { return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24; }
 
-/* Reads a PCM WAV (8/16-bit integer or 32-bit float), mixes it to mono and resamples it to 16 kHz. */
+/* Reads a 16-bit PCM WAV (as the host's microphone command does), mixes it to mono and resamples it to 16 kHz. */
 static int16_t *load_wav(const char *path, long *length)
 {
     FILE *f = fopen(path, "rb");
@@ -60,29 +60,25 @@ static int16_t *load_wav(const char *path, long *length)
     size = (long)fread(b, 1, size, f);
     fclose(f);
     int16_t *out = NULL;
-    unsigned fmt = 0, channels = 0, rate = 0, bits = 0;
+    unsigned channels = 0, rate = 0, bits = 0;
     for (long p = 12; size >= 12 && !memcmp(b, "RIFF", 4) && p + 8 <= size;) {
         uint32_t len = u32(b + p + 4);
         const unsigned char *d = b + p + 8;
         if (!memcmp(b + p, "fmt ", 4) && len >= 16) {
-            fmt = d[0] | d[1] << 8; channels = d[2] | d[3] << 8; rate = u32(d + 4); bits = d[14] | d[15] << 8;
-        } else if (!memcmp(b + p, "data", 4) && channels && rate && (bits == 8 || bits == 16 || bits == 32)) {
+            channels = d[2] | d[3] << 8; rate = u32(d + 4); bits = d[14] | d[15] << 8;
+        } else if (!memcmp(b + p, "data", 4) && channels && rate && bits == 16) {
             if (len > size - p - 8) len = size - p - 8;
-            long frames = len / (channels * bits / 8);
+            long frames = len / (channels * 2);
             *length = (long)((double)frames * 16000 / rate);
             out = calloc(*length + 1, sizeof *out);
             for (long i = 0; i < *length; i++) {
                 long src = (long)((double)i * rate / 16000);
                 double sum = 0;
                 for (unsigned c = 0; c < channels; c++) {
-                    const unsigned char *s = d + (src * channels + c) * (bits / 8);
-                    if (bits == 8) sum += (s[0] - 128) / 128.0;
-                    else if (bits == 16) sum += (int16_t)(s[0] | s[1] << 8) / 32768.0;
-                    else if (fmt == 3) { float v; memcpy(&v, s, 4); sum += v; }
-                    else sum += (int32_t)u32(s) / 2147483648.0;
+                    const unsigned char *s = d + (src * channels + c) * 2;
+                    sum += (int16_t)(s[0] | s[1] << 8);
                 }
-                double v = sum / channels * 32767;
-                out[i] = (int16_t)(v > 32767 ? 32767 : v < -32768 ? -32768 : v);
+                out[i] = (int16_t)(sum / channels);
             }
             break;
         }
@@ -108,7 +104,7 @@ static void *capture(void *arg)
         pthread_mutex_unlock(&input_lock);
 
         pthread_mutex_lock(&d->lock);
-        if (d->closing || !d->started) { pthread_mutex_unlock(&d->lock); break; }
+        if (!d->started) { pthread_mutex_unlock(&d->lock); break; }
         while (d->count > 0 && now() - start >= d->delivered + d->queue[0]->dwBufferLength / 32000.0) {
             WAVEHDR *h = d->queue[0];
             int16_t *s = (int16_t *)h->lpData;

@@ -66,7 +66,7 @@ namespace BoneLib.BoneMenu
 
     public class Page
     {
-        public static Page Root { get; private set; } = new Page("Root", Color.white, 0, null);
+        public static Page Root { get; } = new Page("Root", Color.white, 0, null);
         public string Name { get; }
         public Color Color { get; }
         public int MaxElements { get; }
@@ -74,9 +74,6 @@ namespace BoneLib.BoneMenu
         public readonly List<Element> Elements = new();
 
         Page(string name, Color color, int max, Page parent) { Name = name; Color = color; MaxElements = max; Parent = parent; }
-
-        /// <summary>Host side: a fresh menu for a new start.</summary>
-        public static void Reset() { Root = new Page("Root", Color.white, 0, null); Menu.CurrentPage = Root; }
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool autoSave = true)
         {

@@ -187,14 +187,12 @@ namespace LabFusion.Network
         static TcpListener _listener;
         static readonly Dictionary<byte, BinaryWriter> _peers = new();   // id -> connection (the host's clients, or a client's host)
         static readonly ConcurrentQueue<Packet> _inbox = new();
-        public static int Port { get; private set; }
 
         /// <summary>Hosts the lobby as player 0 on the loopback port (0 picks a free one).</summary>
         public static void Host(int port)
         {
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             LocalId = 0; Connected = true;
             new Thread(() =>
             {
@@ -213,7 +211,7 @@ namespace LabFusion.Network
                     Listen(c, id);
                 }
             }) { IsBackground = true, Name = "Lobby-Accept" }.Start();
-            StandIn.World.Print($"[Fusion] hosting a lobby on 127.0.0.1:{Port} as player 0");
+            StandIn.World.Print($"[Fusion] hosting a lobby on 127.0.0.1:{((IPEndPoint)_listener.LocalEndpoint).Port} as player 0");
         }
 
         /// <summary>Joins the lobby hosted on the loopback port; the id arrives with the welcome.</summary>
@@ -221,7 +219,6 @@ namespace LabFusion.Network
         {
             var c = new TcpClient { NoDelay = true };
             c.Connect(IPAddress.Loopback, port);
-            Port = port;
             var r = new BinaryReader(c.GetStream());
             var welcome = Packet.Read(r);
             LocalId = welcome.To; Connected = true;
@@ -243,11 +240,15 @@ namespace LabFusion.Network
 
         internal static void Send(Packet p)
         {
-            if (!Connected) return;
+            if (Connected) Forward(p, -1);
+        }
+
+        /// <summary>Writes the packet to the peers it is for, except one. A client sends everything to the host, which relays it on.</summary>
+        static void Forward(Packet p, int except)
+        {
             lock (_peers)
                 foreach (var kv in _peers)
-                    // A client sends everything to the host, which relays it on.
-                    if (LocalId != 0 || p.To == MessageRoute.Everyone || p.To == kv.Key)
+                    if (kv.Key != except && (LocalId != 0 || p.To == MessageRoute.Everyone || p.To == kv.Key))
                         lock (kv.Value) p.Write(kv.Value);
         }
 
@@ -266,10 +267,7 @@ namespace LabFusion.Network
                         break;
                     case Packet.Message:
                         // The host relays what is meant for others.
-                        if (LocalId == 0 && p.To != 0)
-                            lock (_peers)
-                                foreach (var kv in _peers)
-                                    if (kv.Key != p.From && (p.To == MessageRoute.Everyone || p.To == kv.Key)) lock (kv.Value) p.Write(kv.Value);
+                        if (LocalId == 0 && p.To != 0) Forward(p, p.From);
                         if (p.To != MessageRoute.Everyone && p.To != LocalId) break;
                         if (SDK.Modules.ModuleMessageManager.Handlers.TryGetValue(p.Handler, out var h))
                             h.Handle(new ReceivedMessage(p.Data, p.From));

@@ -2,6 +2,7 @@
 // the level's ground pieces), Rigidbody, colliders, renderers, materials, Camera and Animator.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -91,17 +92,13 @@ namespace UnityEngine
             hit = default;
             dir = dir.normalized;
             float best = float.MaxValue;
-            foreach (var go in StandIn.World.Objects.ToArray())
+            foreach (var c in Colliders())
             {
-                if (!go.activeInHierarchy) continue;
-                foreach (var c in go.GetComponents<Collider>())
+                if (c.isTrigger && q == QueryTriggerInteraction.Ignore) continue;
+                if (Slab(origin, dir, c.Min, c.Max, out float t) && t <= maxDistance && t < best)
                 {
-                    if (!c.enabled || (c.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
-                    if (Slab(origin, dir, c.Min, c.Max, out float t) && t <= maxDistance && t < best)
-                    {
-                        best = t;
-                        hit = new RaycastHit { point = origin + dir * t, distance = t, collider = c, normal = Vector3.up };
-                    }
+                    best = t;
+                    hit = new RaycastHit { point = origin + dir * t, distance = t, collider = c, normal = Vector3.up };
                 }
             }
             return best < float.MaxValue;
@@ -124,14 +121,17 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>The level's ground pieces: every enabled collider of an active object.</summary>
-        internal static IEnumerable<Collider> Ground()
+        /// <summary>Every enabled collider of an active object.</summary>
+        static IEnumerable<Collider> Colliders()
         {
             foreach (var go in StandIn.World.Objects.ToArray())
                 if (go.activeInHierarchy)
                     foreach (var c in go.GetComponents<Collider>())
-                        if (c.enabled && !c.isTrigger) yield return c;
+                        if (c.enabled) yield return c;
         }
+
+        /// <summary>The level's ground pieces: the colliders that are not triggers.</summary>
+        internal static IEnumerable<Collider> Ground() => Colliders().Where(c => !c.isTrigger);
     }
 }
 

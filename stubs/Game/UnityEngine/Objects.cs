@@ -91,7 +91,6 @@ namespace UnityEngine
             StandIn.World.Objects.Add(this);
         }
 
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool v) => _active = v;
 
@@ -187,13 +186,10 @@ namespace UnityEngine
         Transform _parent;
         public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
-        public Vector3 localScale = Vector3.one;
 
         internal override Component CloneComponent() => throw new InvalidOperationException();
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
-        public int childCount => Children.Count;
-        public Transform GetChild(int i) => Children[i];
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
