@@ -320,13 +320,14 @@ namespace NpcVoiceMod
                 return;
             }
 
-            // Must be set before the threads start, or their loops would exit at once.
+            // Must be set before the threads start, or their loops would exit at once. Status too,
+            // or it could overwrite what the capture thread reports.
             _running = true;
+            Status = "Starting...";
             _capture = new Thread(CaptureLoop) { IsBackground = true, Name = "NpcVoiceMod-Mic" };
             _worker = new Thread(WorkerLoop) { IsBackground = true, Name = "NpcVoiceMod-Whisper" };
             _capture.Start();
             _worker.Start();
-            Status = "Starting...";
         }
 
         public static void Stop()
