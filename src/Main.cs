@@ -57,10 +57,11 @@ public class Main : MelonMod {
 	public override void OnInitializeMelon ( ) {
 		Instance = this ;
 		Settings . Init ( ) ;
-		// Recorder settings are applied before BuildMenu, so the microphone button shows the saved
-		// device.
+		// Recorder settings and the default voice are applied before BuildMenu, so the microphone
+		// and Default Voice buttons show the saved device and voice.
 		Recorder . MaxSeconds = Settings . MaxRecordSeconds . Value ;
 		Recorder . SelectedDevice = Settings . Microphone . Value ;
+		ApplyDefaultVoice ( ) ;
 		BuildMenu ( ) ;
 		Hooking . OnWarehouseReady += BuildAllAvatarsPage ;
 		Hooking . OnLevelLoaded += info => {
@@ -82,7 +83,6 @@ public class Main : MelonMod {
 		} ;
 		Hooking . OnGrabObject += ( obj , hand ) => OnGrab ( obj , hand ) ;
 		LoggerInstance . Msg ( "Voice lines folder: " + VoiceLibrary . RootFolder ) ;
-		ApplyDefaultVoice ( ) ;
 		if ( Settings . VoiceCommands . Value )
 			RestartSpeech ( ) ;
 	}

@@ -53,7 +53,7 @@ namespace NpcVoiceMod.Tests
         [Fact]
         public void AvatarsBorrowAnotherAvatarsVoiceOrTheDefaultVoice()
         {
-            using var h = new HostSession();
+            var h = new HostSession();
             h.Run("mic " + Wavs.Tone(), "open NPC", "open Voice Lines", "press Current Avatar", "open Greeting",
                   "press Add Voice Line", "wait 2.5", "press Stop", "back", "back", "open All Avatars", "press Tall Tess");
             Assert.Contains("Tall Tess now uses: voice of Ford", h.Run("press Voice: own recordings"));
@@ -65,7 +65,10 @@ namespace NpcVoiceMod.Tests
             Assert.Contains("NPCs without own lines use: Ford", h.Run("back", "press Default Voice: none"));
             said = h.Run("avatar StandIn.Avatars.Avatar.Robot", "move 10 0", "back", "press Spawn NPC", "wait 3");
             Assert.Contains("Robot: Greeting 'Recording 1'", said);
-            Assert.Contains("NPCs without own lines use: none", h.Run("open Voice Lines", "press Default Voice: Ford"));
+            h.Dispose();
+            // After a restart in the same UserData the button names the saved default voice.
+            using var again = new HostSession(h.UserData);
+            Assert.Contains("NPCs without own lines use: none", again.Run("open NPC", "open Voice Lines", "press Default Voice: Ford"));
         }
     }
 }
