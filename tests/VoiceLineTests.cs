@@ -53,21 +53,24 @@ namespace NpcVoiceMod.Tests
         [Fact]
         public void AvatarsBorrowAnotherAvatarsVoiceOrTheDefaultVoice()
         {
-            var h = new HostSession();
-            h.Run("mic " + Wavs.Tone(), "open NPC", "open Voice Lines", "press Current Avatar", "open Greeting",
-                  "press Add Voice Line", "wait 2.5", "press Stop", "back", "back", "open All Avatars", "press Tall Tess");
-            Assert.Contains("Tall Tess now uses: voice of Ford", h.Run("press Voice: own recordings"));
-            Assert.Contains("StandIn.Avatars.Avatar.Tall=StandIn.Avatars.Avatar.Ford|Ford", File.ReadAllText(Lines(h, "_voice_links.txt")));
-            var said = h.Run("press Spawn As NPC", "wait 3");
-            Assert.Contains("plays 'Recording 1'", said);
-            Assert.Contains("Tall Tess: Greeting 'Recording 1'", said);
+            string data;
+            using (var h = new HostSession())
+            {
+                data = h.UserData;
+                h.Run("mic " + Wavs.Tone(), "open NPC", "open Voice Lines", "press Current Avatar", "open Greeting",
+                      "press Add Voice Line", "wait 2.5", "press Stop", "back", "back", "open All Avatars", "press Tall Tess");
+                Assert.Contains("Tall Tess now uses: voice of Ford", h.Run("press Voice: own recordings"));
+                Assert.Contains("StandIn.Avatars.Avatar.Tall=StandIn.Avatars.Avatar.Ford|Ford", File.ReadAllText(Lines(h, "_voice_links.txt")));
+                var said = h.Run("press Spawn As NPC", "wait 3");
+                Assert.Contains("plays 'Recording 1'", said);
+                Assert.Contains("Tall Tess: Greeting 'Recording 1'", said);
 
-            Assert.Contains("NPCs without own lines use: Ford", h.Run("back", "press Default Voice: none"));
-            said = h.Run("avatar StandIn.Avatars.Avatar.Robot", "move 10 0", "back", "press Spawn NPC", "wait 3");
-            Assert.Contains("Robot: Greeting 'Recording 1'", said);
-            h.Dispose();
+                Assert.Contains("NPCs without own lines use: Ford", h.Run("back", "press Default Voice: none"));
+                said = h.Run("avatar StandIn.Avatars.Avatar.Robot", "move 10 0", "back", "press Spawn NPC", "wait 3");
+                Assert.Contains("Robot: Greeting 'Recording 1'", said);
+            }
             // After a restart in the same UserData the button names the saved default voice.
-            using var again = new HostSession(h.UserData);
+            using var again = new HostSession(data);
             Assert.Contains("NPCs without own lines use: none", again.Run("open NPC", "open Voice Lines", "press Default Voice: Ford"));
         }
     }
