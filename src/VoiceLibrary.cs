@@ -398,6 +398,8 @@ namespace NpcVoiceMod
         public static VoiceLine SaveNew(string barcode, string title, VoiceCategory cat, float[] samples, int channels, int frequency)
         {
             string dir = GetCategoryFolder(barcode, title, cat);
+            // Loaded before the new file is written, so a first load does not list it as well.
+            List<VoiceLine> lines = GetLines(barcode, title, cat);
             int n = 1;
             string path;
             // Takes the lowest free number, so after "Recording 2" is deleted the next save reuses
@@ -412,7 +414,7 @@ namespace NpcVoiceMod
                 SetRel(line, cat);
                 line.SrcBarcode = barcode;
                 line.SrcTitle = title;
-                GetLines(barcode, title, cat).Add(line);
+                lines.Add(line);
             }
             return line;
         }

@@ -36,9 +36,12 @@ namespace NpcVoiceMod.Tests
             Assert.True(File.Exists(Lines(h, "Ford", "Answers", "Hello", "Recording 1.wav")));
 
             File.Copy(Lines(h, "Ford", "Greeting", "Recording 1.wav"), Lines(h, "Ford", "Greeting", "By Hand.wav"));
-            h.Run("back", "back", "back", "press Reload Files From Disk", "press Current Avatar", "open Greeting");
-            // The page lists the library's lines again once it is rebuilt by the next take.
-            Assert.Contains("[function] Play: By Hand", h.Run("press Add Voice Line", "wait 2.5", "press Stop", "menu"));
+            // A take that ends after a reload is listed once, beside the files found on disk.
+            h.Run("back", "back", "back", "press Current Avatar", "open Greeting", "press Add Voice Line", "wait 2.5",
+                  "back", "back", "press Reload Files From Disk", "press Current Avatar", "open Greeting");
+            page = h.Run("press Stop & Save Recording", "menu");
+            Assert.Contains("[function] Play: By Hand", page);
+            Assert.Contains("[function] Play Random (3)", page);
             Assert.Contains("Deleted 5 voice lines of Ford", h.Run("back", "press Delete All Lines Of Ford", "yes"));
 
             h.Run("avatar StandIn.Avatars.Avatar.Robot", "press Current Avatar", "open Fear", "press Add Voice Line", "wait 5", "press Stop", "back", "back");
