@@ -237,16 +237,18 @@ namespace NpcVoiceMod
                 using (var dst = File.Create(path))
                 {
                     var buf = new byte[65536];
-                    long done = 0; int lastPct = -1; int n;
+                    long done = 0; int lastStep = -1; int n;
                     while ((n = await src.ReadAsync(buf, 0, buf.Length)) > 0)
                     {
                         await dst.WriteAsync(buf, 0, n);
                         done += n;
                         // For example, 52,000,000 of 190,000,000 bytes gives 27%.
                         var pct = total > 0 ? (int)(done * 100 / total) : -1;
-                        if (pct != lastPct)
+                        // Without a length the status moves on with each whole megabyte instead.
+                        var step = pct >= 0 ? pct : (int)(done / 1048576);
+                        if (step != lastStep)
                         {
-                            lastPct = pct;
+                            lastStep = step;
                             Status = "Downloading " + what + ": " + (pct >= 0 ? pct + "%" : (done / 1048576) + " MB");
                         }
                     }
@@ -336,7 +338,8 @@ namespace NpcVoiceMod
             _restartAt = -1;
             _running = false;
             // Joins are time-limited, so the caller blocks at most 700 ms. A busy thread finishes
-            // its current step and then sees _running false.
+            // its current step and then leaves, as _running is false or, after a new Start, it is
+            // no longer the current thread.
             try { _capture?.Join(500); } catch { }
             try { _worker?.Join(200); } catch { }
             _worker = null;
@@ -379,7 +382,7 @@ namespace NpcVoiceMod
                 const int minSpeech = 3;             // 60 ms of voice to start recording
                 const int endSilence = 35;           // 700 ms of quiet = sentence over
 
-                while (_running)
+                while (_running && Thread.CurrentThread == _capture)
                 {
                     mic.Read(buf);
                     int consumed = 0;
@@ -458,7 +461,7 @@ namespace NpcVoiceMod
 
         static void WorkerLoop()
         {
-            while (_running)
+            while (_running && Thread.CurrentThread == _worker)
             {
                 float[] sentence;
                 // The 200 ms timeout lets the loop re-check _running. Any exception counts as no
@@ -768,7 +771,7 @@ Stay|wait here|stay here|stop|wait
         // Recording thread + worker thread + threading state
         // ------------------------------------------------------------------
         static volatile bool _running;
-        static Thread _capture, _worker;
+        static volatile Thread _capture, _worker;
         /// <summary>
         /// At most three sentences wait for transcription; the capture thread drops further ones.
         /// </summary>

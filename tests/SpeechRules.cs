@@ -98,6 +98,32 @@ namespace NpcVoiceMod.Tests
         }
 
         [Fact]
+        public void ARestartDuringATranscriptionLeavesOneWorker()
+        {
+            // A program that takes 3 s and tells when another run is still busy.
+            var data = Speech.Installed(HostSession.NewFolder(),
+                "#!/bin/sh\ncd \"$(dirname \"$0\")\"\n[ -e busy ] && echo 'Two at once' && exit\ntouch busy; sleep 3; rm busy; echo Hello\n");
+            var busy = Path.Combine(data, "NPCVoiceLines", "_Whisper", "bin", "busy");
+            using var h = new HostSession(data);
+            h.Run("wait 5", "open NPC", "set NPC Type Shopkeeper", "press Spawn NPC", "open Voice Commands");
+            Speech.Until(h, "Whisper listening");
+            h.Run("mic " + Wavs.Tone(0.3f, 0.6f));
+            for (var clock = Stopwatch.StartNew(); !File.Exists(busy) && clock.Elapsed.TotalSeconds < 10;) h.Run("wait 0.05");
+            var said = h.Run("set NPCs Hear Me off", "set NPCs Hear Me on") + Speech.Until(h, "Whisper heard", 10f);
+            Assert.Contains("Whisper listening", said);
+            // Two sentences, the second ending while the first is transcribed.
+            int rate = 16000;
+            var x = new float[4 * rate];
+            foreach (var (from, to) in new[] { (0.3f, 0.9f), (2.0f, 2.6f) })
+                for (int i = (int)(from * rate); i < (int)(to * rate); i++) x[i] = 0.3f * System.MathF.Sin(i * 0.17f);
+            said = h.Run("mic " + Wavs.Write(x, rate));
+            for (var clock = Stopwatch.StartNew(); Regex.Matches(said, "Whisper heard").Count < 2 && clock.Elapsed.TotalSeconds < 20;)
+                said += Speech.Until(h, "Whisper heard", 20f);
+            Assert.DoesNotContain("Two at once", said);
+            Assert.Equal(2, Regex.Matches(said, "Whisper heard 'Hello'").Count);
+        }
+
+        [Fact]
         public void TheNpcInFrontOrTheListeningOneIsAddressedAndHandsUpReachesTenMetres()
         {
             using var h = Listening(out var heard, "press Spawn NPC", "turn 180", "avatar StandIn.Avatars.Avatar.Tall", "press Spawn NPC",
