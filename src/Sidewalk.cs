@@ -58,7 +58,8 @@ namespace NpcVoiceMod
         public static Ground Classify(string names)
         {
             if (string.IsNullOrEmpty(names)) return Ground.Unknown;
-            string n = names.ToLowerInvariant();
+            // "plane", the default plane mesh's name, is dropped first, as it holds the road word "lane".
+            string n = names.ToLowerInvariant().Replace("plane", "");
             // Order matters. Crossing is tested first because "crosswalk" also contains "walk",
             // and road is tested before walkway, so a name with both "road" and "sidewalk" counts
             // as road.
