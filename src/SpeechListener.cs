@@ -249,7 +249,7 @@ namespace NpcVoiceMod
                         if (step != lastStep)
                         {
                             lastStep = step;
-                            Status = "Downloading " + what + ": " + (pct >= 0 ? pct + "%" : (done / 1048576) + " MB");
+                            Status = "Downloading " + what + ": " + (pct >= 0 ? pct + "%" : step + " MB");
                         }
                     }
                 }

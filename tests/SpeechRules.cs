@@ -108,7 +108,7 @@ namespace NpcVoiceMod.Tests
             h.Run("wait 5", "open NPC", "set NPC Type Shopkeeper", "press Spawn NPC", "open Voice Commands");
             Speech.Until(h, "Whisper listening");
             h.Run("mic " + Wavs.Tone(0.3f, 0.6f));
-            for (var clock = Stopwatch.StartNew(); !File.Exists(busy) && clock.Elapsed.TotalSeconds < 10;) h.Run("wait 0.05");
+            for (var clock = Stopwatch.StartNew(); !File.Exists(busy) && clock.Elapsed.TotalSeconds < 10; System.Threading.Thread.Sleep(50)) h.Run("wait 0.05");
             var said = h.Run("set NPCs Hear Me off", "set NPCs Hear Me on") + Speech.Until(h, "Whisper heard", 10f);
             Assert.Contains("Whisper listening", said);
             // Two sentences, the second ending while the first is transcribed.
