@@ -45,6 +45,11 @@ namespace NpcVoiceMod
         public Vector3 V(float x, float y, float z) { return new Vector3(x * S, y, z * S); }
     }
 
+    /// <summary>
+    /// A gesture: changes the pose, passed by reference, at time t.
+    /// </summary>
+    public delegate void GestureFn(float t, Body b, ref Pose p);
+
     public class GestureDef
     {
         public string Name; public float Duration; public GestureFn Fn;
