@@ -104,8 +104,8 @@ namespace NpcVoiceMod
                     // The health gets an inactive clone with its renderer off, so it still holds a
                     // non-null vignetter that never shows.
                     GameObject vignetter = UnityEngine.Object.Instantiate(playerHealth.Vignetter);
-                    SkinnedMeshRenderer vignettter = vignetter.GetComponent<SkinnedMeshRenderer>();
-                    if (vignettter != null) vignettter.enabled = false;
+                    SkinnedMeshRenderer vignetterRenderer = vignetter.GetComponent<SkinnedMeshRenderer>();
+                    if (vignetterRenderer != null) vignetterRenderer.enabled = false;
                     vignetter.SetActive(false);
                     playerHealth.Vignetter = vignetter;
                 }

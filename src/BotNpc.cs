@@ -775,8 +775,8 @@ namespace NpcVoiceMod
             bool floorBehind = !Physics.Raycast(_pelvis.position, away, 0.9f, -1, QueryTriggerInteraction.Ignore);
             bool tooFar = dist > 9f;
             // Shopkeepers stop backing away once 2.5 m from home.
-            bool atpost = Preset == NpcPreset.Shopkeeper && Flat(Feet - Home).magnitude > 2.5f;
-            if (floorBehind && !tooFar && !atpost)
+            bool farFromHome = Preset == NpcPreset.Shopkeeper && Flat(Feet - Home).magnitude > 2.5f;
+            if (floorBehind && !tooFar && !farFromHome)
             {
                 _moveDir = away;
                 _moveSpeed = 0.28f;

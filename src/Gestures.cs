@@ -525,12 +525,12 @@ namespace NpcVoiceMod
             // --- Cheer: both arms up and raised up and down animatedly ---
             Add("Cheer", 3f, (float t, Body b, ref Pose p) =>
             {
-                float dt = Ping(t, 6f); // up-down motion
-                p.L = new Vector3(-b.Side * 1.1f, b.Head + (0.2f + dt * 0.15f) * b.S, 0.08f);
-                p.R = new Vector3( b.Side * 1.1f, b.Head + (0.2f + dt * 0.15f) * b.S, 0.08f);
+                float lift = Ping(t, 6f); // up-down motion
+                p.L = new Vector3(-b.Side * 1.1f, b.Head + (0.2f + lift * 0.15f) * b.S, 0.08f);
+                p.R = new Vector3( b.Side * 1.1f, b.Head + (0.2f + lift * 0.15f) * b.S, 0.08f);
                 p.LR = LH(-80f); p.RR = RH(-80f) ;
                 p.HeadEuler.x -= 15f;
-                p.HeadOffset.y += dt * 0.03f;
+                p.HeadOffset.y += lift * 0.03f;
             });
 
             // --- Flex arms / bicep pose ---

@@ -156,14 +156,14 @@ namespace NpcVoiceMod
                 var cand = from + Quaternion.Euler(0, a, 0) * Vector3.forward * d;
                 // The candidate is moved onto the NavMesh within three metres,
                 // or, failing that, dropped onto the ground below it.
-                bool onTerrain = false;
+                bool onNavMesh = false;
                 try
                 {
                     if (NavMesh.SamplePosition(cand, out var probe, 3.0f, NavMesh.AllAreas))
-                    { cand = probe.position; onTerrain = true; }
+                    { cand = probe.position; onNavMesh = true; }
                 }
                 catch { }
-                if (!onTerrain)
+                if (!onNavMesh)
                 {
                     // The ground is searched from 2 m above the candidate to 3 m below it. A try
                     // with no ground is dropped.
@@ -174,7 +174,7 @@ namespace NpcVoiceMod
                 pts.Clear();
                 pts.Add(from);
 
-                if (onTerrain)
+                if (onNavMesh)
                 {
                     // If pathing throws, the route is scored as a straight line to the candidate.
                     try

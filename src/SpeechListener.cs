@@ -483,9 +483,9 @@ namespace NpcVoiceMod
                     // are still caught.
                     var low = text.ToLowerInvariant();
                     // A text made only of annotations leaves clean empty and is treated as noise.
-                    var noise2 = clean.Length == 0 ||
-                                 Hallucinations.Any(h => low.Contains(h));
-                    if (noise2) { MelonLogger.Msg("[Speech] ignored noise: '" + text + "'"); continue; }
+                    var isNoise = clean.Length == 0 ||
+                                  Hallucinations.Any(h => low.Contains(h));
+                    if (isNoise) { MelonLogger.Msg("[Speech] ignored noise: '" + text + "'"); continue; }
 
                     // Set only for accepted sentences.
                     LastText = clean;
@@ -574,13 +574,13 @@ namespace NpcVoiceMod
                 try { p.PriorityClass = ProcessPriorityClass.BelowNormal; } catch { }
                 // stderr is read in the background while stdout is read to the end. Reading both
                 // synchronously could stall once the other pipe's buffer fills.
-                var outTask = p.StandardError.ReadToEndAsync();
+                var errTask = p.StandardError.ReadToEndAsync();
                 var o = p.StandardOutput.ReadToEnd();
                 // ReadToEnd returns only when stdout closes, so the 20 s wait starts after that. A
                 // timeout gives empty text and code -1.
                 if (!p.WaitForExit(20000)) { try { p.Kill(); } catch { } code = -1; err = "timeout"; return ""; }
                 code = p.ExitCode;
-                err = outTask.Result ?? "";
+                err = errTask.Result ?? "";
                 return o;
             }
         }
@@ -691,12 +691,12 @@ Stay|wait here|stay here|stop|wait
         /// </summary>
         static string Combined(bool german)
         {
-            string probe;
-            try { probe = File.ReadAllText(german ? PhraseFileDe : PhraseFileEn, Encoding.UTF8); }
-            catch { probe = german ? DefaultGerman : DefaultEnglish; }
+            string text;
+            try { text = File.ReadAllText(german ? PhraseFileDe : PhraseFileEn, Encoding.UTF8); }
+            catch { text = german ? DefaultGerman : DefaultEnglish; }
             // Keywords are always appended, even to a user file. The newline keeps its last line
             // separate.
-            return probe + "\n" + (german ? KeywordsGerman : KeywordsEnglish);
+            return text + "\n" + (german ? KeywordsGerman : KeywordsEnglish);
         }
 
         static List<(string needle, string topic)> _phrases;

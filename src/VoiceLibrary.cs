@@ -72,8 +72,8 @@ namespace NpcVoiceMod
             // A title folder with no barcode file is taken over as is. One holding another
             // avatar's barcode gets a numeric suffix instead.
             string path = Path.Combine(RootFolder, SafeName(title));
-            string cached = Path.Combine(path, BarcodeFile);
-            if (Directory.Exists(path) && File.Exists(cached) && File.ReadAllText(cached).Trim() != barcode)
+            string titleBarcodeFile = Path.Combine(path, BarcodeFile);
+            if (Directory.Exists(path) && File.Exists(titleBarcodeFile) && File.ReadAllText(titleBarcodeFile).Trim() != barcode)
                 path = Path.Combine(RootFolder, SafeName(title) + "_" + Math.Abs(barcode.GetHashCode() % 10000));
             Directory.CreateDirectory(path);
             // Written on every call, including for an adopted folder that had no barcode file yet.
