@@ -1246,7 +1246,7 @@ namespace NpcVoiceMod
             float elapsed = Time.time - _lineStart;
             // The envelope holds one value per 50 ms. For example, 0.37 s into the line reads
             // index 7. Past the end of the envelope the mouth is closed.
-            int i = (int)(elapsed / 0.05f);
+            int i = (int)(elapsed / VoiceLine.EnvelopeStep);
             if (i < 0 || i >= _currentLine.Envelope.Length) return 0;
             return _currentLine.Envelope[i];
         }
@@ -1292,7 +1292,7 @@ namespace NpcVoiceMod
 
         // ---- copies: drive this Rig with snapshots --------------------------
 
-        float[] _net = new float[28];
+        float[] _net = new float[NetPose.FloatCount];
         bool _hasNet;
         Vector3 _netPelvis;
         float _netYaw;
@@ -1302,8 +1302,8 @@ namespace NpcVoiceMod
         {
             // Arrays shorter than 28 are dropped whole, and the copy keeps gliding toward the
             // previous snapshot.
-            if (f == null || f.Length < 28) return;
-            System.Array.Copy(f, _net, 28);
+            if (f == null || f.Length < NetPose.FloatCount) return;
+            System.Array.Copy(f, _net, NetPose.FloatCount);
             _netPelvis = new Vector3(f[0], f[1], f[2]);
             _netYaw = f[3];
             _netStick = new Vector2(f[25], f[26]);

@@ -101,18 +101,18 @@ namespace NpcVoiceMod
     public class NpcPoseData : INetSerializable
     {
         public int Id;
-        public float[] F = new float[28];
+        public float[] F = new float[NetPose.FloatCount];
         public byte Flags;
         /// <summary>
         /// 4 bytes of Id, plus 28 floats × 4 = 112, plus 1 flag byte, makes 117.
         /// </summary>
-        public int? GetSize() => 4 + 28 * 4 + 1;
+        public int? GetSize() => 4 + NetPose.FloatCount * 4 + 1;
         public void Serialize(INetSerializer s)
         {
             s.SerializeValue(ref Id);
             // A null or wrong-length array becomes 28 zeros. Exactly 28 floats are then always
             // written and read, matching GetSize, and the sender's values are lost.
-            if (F == null || F.Length != 28) F = new float[28];
+            if (F == null || F.Length != NetPose.FloatCount) F = new float[NetPose.FloatCount];
             for (int i = 0; i < F.Length; i++) s.SerializeValue(ref F[i]);
             s.SerializeValue(ref Flags);
         }

@@ -369,10 +369,10 @@ namespace NpcVoiceMod
                 MelonLogger.Msg("[Speech] Whisper listening, language " + _lang + ", mic '" + WaveIn.DeviceNames()[_device + 1] + "'");
 
                 const int win = 320;                 // 20 ms at 16 kHz
-                var buf = new List<float>(16000);
+                var buf = new List<float>(WaveIn.SampleRate);
                 var pre = new Queue<float[]>();      // ~300 ms kept before the voice starts
                 const int preChunks = 15;            // 15 * 20ms = 300ms
-                var seg = new List<float>(16000 * 8);
+                var seg = new List<float>(WaveIn.SampleRate * 8);
 
                 // Starting noise-floor estimate, adapted only during non-speech windows.
                 float noise = 0.010f;
@@ -428,11 +428,11 @@ namespace NpcVoiceMod
                             quietRun = isSpeech ? 0 : quietRun + 1;
                             // Ends after 35 quiet windows in a row, or at 8 s (128,000 samples). A
                             // long speech is cut into 8 s pieces.
-                            if (quietRun >= endSilence || seg.Count >= 16000 * 8)
+                            if (quietRun >= endSilence || seg.Count >= WaveIn.SampleRate * 8)
                             {
                                 talking = false;
                                 speechRun = 0;
-                                float sec = seg.Count / 16000f;
+                                float sec = seg.Count / (float)WaveIn.SampleRate;
                                 if (Active) lastActive = Environment.TickCount / 1000f;
                                 // only while active, or up to 2 s after it ended
                                 bool authorised = Active || (Environment.TickCount / 1000f - lastActive) < 2f;
@@ -522,7 +522,7 @@ namespace NpcVoiceMod
             // write the sentence as a wav (whisper-cli wants a file)
             var wav = Path.Combine(WhisperFolder, "_last_sentence.wav");
             // Every sentence overwrites the same file.
-            Wav.Write(wav, samples, 1, 16000);
+            Wav.Write(wav, samples, 1, WaveIn.SampleRate);
 
             // A third of the cores, clamped to 2..4. 8 cores give 2 threads; 16 give 4.
             var threads = Math.Max(2, Math.Min(4, Environment.ProcessorCount / 3));

@@ -242,7 +242,7 @@ namespace NpcVoiceMod
         {
             // Samples per 50 ms bucket, with channels interleaved: 44100 Hz stereo gives 2205 * 2
             // = 4410.
-            int hop = Math.Max(1, (int)(freq * 0.05f)) * channels;
+            int hop = Math.Max(1, (int)(freq * VoiceLine.EnvelopeStep)) * channels;
             // The +1 covers a partial tail. When the length divides evenly, the last bucket is
             // empty and stays 0.
             int n = samples.Length / hop + 1;
