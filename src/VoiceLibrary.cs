@@ -284,7 +284,7 @@ namespace NpcVoiceMod
         public static VoiceLine GetRandomFor(string barcode, string title, VoiceCategory cat, VoiceLine avoid = null)
         {
             var res = Resolve(barcode, title, cat);
-            return GetRandom(res.Item1, res.Item2, cat, avoid);
+            return GetRandom(res.Barcode, res.Title, cat, avoid);
         }
 
         // which avatar's categories an avatar gets its lines from. cache of barcode -> (barcode, title)
@@ -295,7 +295,7 @@ namespace NpcVoiceMod
                 return Path.Combine(RootFolder, "_voice_links.txt");
             }
         }
-        private static Dictionary<string, ValueTuple<string, string>> _links;
+        private static Dictionary<string, (string Barcode, string Title)> _links;
 
         /// <summary>
         /// Read once per session. _links is set before reading, so a failed or partial read is not
@@ -304,7 +304,7 @@ namespace NpcVoiceMod
         private static void LoadLinks()
         {
             if (_links != null) return;
-            _links = new Dictionary<string, ValueTuple<string, string>>();
+            _links = new Dictionary<string, (string Barcode, string Title)>();
             try
             {
                 if (!File.Exists(LinksFile)) return;
@@ -316,7 +316,7 @@ namespace NpcVoiceMod
                     int eq = line.IndexOf('=');
                     if (eq <= 0) continue;
                     string[] p = line.Substring(eq + 1).Split('|');
-                    if (p.Length >= 2) _links[line.Substring(0, eq)] = new ValueTuple<string, string>(p[0], p[1]);
+                    if (p.Length >= 2) _links[line.Substring(0, eq)] = (p[0], p[1]);
                 }
             }
             catch (Exception e) { MelonLogger.Warning("voice links: " + e.Message); }
@@ -326,8 +326,7 @@ namespace NpcVoiceMod
         public static (string Barcode, string Title)? GetLink(string barcode)
         {
             LoadLinks();
-            ValueTuple<string, string> t;
-            return _links.TryGetValue(barcode, out t) ? t : (ValueTuple<string, string>?)null;
+            return _links.TryGetValue(barcode, out var t) ? t : null;
         }
 
         public static void SetLink(string barcode, string srcBarcode, string srcTitle)
@@ -335,14 +334,14 @@ namespace NpcVoiceMod
             LoadLinks();
             // An empty source or the avatar itself removes the link instead of storing one.
             if (string.IsNullOrEmpty(srcBarcode) || srcBarcode == barcode) _links.Remove(barcode);
-            else _links[barcode] = new ValueTuple<string, string>(srcBarcode, srcTitle);
+            else _links[barcode] = (srcBarcode, srcTitle);
             try
             {
                 Directory.CreateDirectory(RootFolder);
                 List<string> lines = new List<string>();
                 // The whole file is rewritten from the in-memory map, so changes made to the file
                 // since it was loaded are replaced.
-                foreach (var kv in _links) lines.Add(kv.Key + "=" + kv.Value.Item1 + "|" + kv.Value.Item2);
+                foreach (var kv in _links) lines.Add(kv.Key + "=" + kv.Value.Barcode + "|" + kv.Value.Title);
                 File.WriteAllLines(LinksFile, lines);
             }
             catch (Exception e) { MelonLogger.Warning("voice links save: " + e.Message); }
@@ -352,18 +351,18 @@ namespace NpcVoiceMod
         /// Resolve which avatar a (barcode, title) avatar should use for a category: its link first, then its own lines,
         /// then - only if it has none in that category - the default voice source. Always returns a (barcode, title) pair.
         /// </summary>
-        public static ValueTuple<string, string> Resolve(string barcode, string title, VoiceCategory cat)
+        public static (string Barcode, string Title) Resolve(string barcode, string title, VoiceCategory cat)
         {
             // A link wins even if the linked avatar has no lines. The linked avatar's own link and
             // the default voice are not followed.
-            ValueTuple<string, string>? link = GetLink(barcode);
+            var link = GetLink(barcode);
             if (link != null) return link.Value;
-            if (GetLines(barcode, title, cat).Count > 0) return new ValueTuple<string, string>(barcode, title);
+            if (GetLines(barcode, title, cat).Count > 0) return (barcode, title);
             // The default is skipped when it is this avatar, so it can't point back to itself.
             if (!string.IsNullOrEmpty(DefaultVoiceBarcode) && DefaultVoiceBarcode != barcode)
-                return new ValueTuple<string, string>(DefaultVoiceBarcode, DefaultVoiceTitle);
+                return (DefaultVoiceBarcode, DefaultVoiceTitle);
             // Nothing found: returns the avatar itself, and GetRandom then gives null.
-            return new ValueTuple<string, string>(barcode, title);
+            return (barcode, title);
         }
 
         /// <summary>
@@ -371,7 +370,7 @@ namespace NpcVoiceMod
         /// </summary>
         public static List<(string Barcode, string Title, int Count)> AvatarsWithLines()
         {
-            List<ValueTuple<string, string, int>> list = new List<ValueTuple<string, string, int>>();
+            var list = new List<(string Barcode, string Title, int Count)>();
             try
             {
                 if (!Directory.Exists(RootFolder)) return list;
@@ -384,13 +383,13 @@ namespace NpcVoiceMod
                     // Counts wav files in all subfolders. The name shown is the folder name, which
                     // may carry a hash suffix.
                     int count = Directory.GetFiles(dir, "*.wav", SearchOption.AllDirectories).Length;
-                    if (count > 0) list.Add(new ValueTuple<string, string, int>(File.ReadAllText(barFile).Trim(), name, count));
+                    if (count > 0) list.Add((File.ReadAllText(barFile).Trim(), name, count));
                 }
             }
             catch { }
             // Errors above are swallowed, and whatever was gathered before them is still sorted
             // and returned.
-            list.Sort((a, b) => string.Compare(a.Item2, b.Item2, StringComparison.OrdinalIgnoreCase));
+            list.Sort((a, b) => string.Compare(a.Title, b.Title, StringComparison.OrdinalIgnoreCase));
             return list;
         }
 
