@@ -288,8 +288,7 @@ namespace NpcVoiceMod
         // swaps the rig's avatar. Reports success through done.
         public static IEnumerator SwapAvatar(RigManager rm, string barcode, Action<bool> done)
         {
-            AvatarCrateReference aRef = new AvatarCrateReference(barcode);
-            AvatarCrate crate = aRef.Crate;
+            AvatarCrate crate = new AvatarCrateReference(barcode).Crate;
             // A barcode with no crate reports false without waiting.
             if (crate == null) { done?.Invoke(false); yield break; }
             bool loaded = false;

@@ -440,9 +440,8 @@ namespace NpcVoiceMod
             }
             if (_hasLastGesturePose && _gestureBlend > 0f)
             {
-                Pose g = _lastGesturePose;
                 float w = Mathf.SmoothStep(0f, 1f, _gestureBlend);
-                pose = Pose.Lerp(pose, g, w);
+                pose = Pose.Lerp(pose, _lastGesturePose, w);
             }
         }
 
@@ -599,7 +598,7 @@ namespace NpcVoiceMod
             else if (Time.time < _stayUntil)
             {
                 _moveTarget = null;
-                _lookAt = (dist < 7f) ? (Vector3?)playerHead : null;
+                _lookAt = (dist < 7f) ? playerHead : null;
                 if (dist < 5f) FaceTowards(playerHead, 2f);
             }
             else if (Time.time < _fleeUntil)
@@ -813,7 +812,7 @@ namespace NpcVoiceMod
 
         void ThinkPedestrian(Vector3 playerHead, float dist)
         {
-            _lookAt = dist < 5f ? (Vector3?)playerHead : null;
+            _lookAt = dist < 5f ? playerHead : null;
             if (dist < 6f && dist > Settings.GreetDistance.Value
                 && Time.time > _nextPassWave && !GestureBusy && Time.time > _greetCooldown)
             {

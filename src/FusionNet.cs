@@ -137,7 +137,7 @@ public static class Net
         var p = new NpcPoseData { Id = b.NetId };
         b.WriteNetPose(p.F);
         // Bit 0 is the dead flag. OnRemotePose reads it back with flags & 1.
-        p.Flags = (byte)((b.Dead ? 1 : 0));
+        p.Flags = (byte)(b.Dead ? 1 : 0);
         FusionBridge.SendPose(p);
     }
 
@@ -636,8 +636,7 @@ public static class BotJawPatch
         {
             var bot = Main.FindBot(inRig.manager);
             if (bot == null) return;
-            float mouth = bot.MouthOpen();
-            bot.ApplyJaw(mouth);
+            bot.ApplyJaw(bot.MouthOpen());
         }
         catch { }
     }

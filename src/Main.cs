@@ -44,9 +44,9 @@ public class Main : MelonMod {
 			return null ;
 		// Matches on the native pointer, so two managed wrappers of the same rig still count as
 		// one bot.
-		var ptr = ((Il2CppInterop . Runtime . InteropTypes . Il2CppObjectBase) rm) . Pointer ;
+		var ptr = rm . Pointer ;
 		foreach ( var b in Bots ) {
-			if ( b . Rig != null && ((Il2CppInterop . Runtime . InteropTypes . Il2CppObjectBase) b . Rig) . Pointer == ptr )
+			if ( b . Rig != null && b . Rig . Pointer == ptr )
 				return b ;
 		}
 

@@ -25,8 +25,8 @@ namespace NpcVoiceMod
             // Registers every ModuleMessageHandler in this assembly. It must run before any NPC
             // message arrives, or that message has no handler.
             ModuleMessageManager.LoadHandlers(typeof(FusionBridge).Assembly);
-            MultiplayerHooking.OnPlayerJoined += (PlayerUpdate)OnPlayerJoined;
-            MultiplayerHooking.OnPlayerLeft  += (PlayerUpdate)OnPlayerLeft;
+            MultiplayerHooking.OnPlayerJoined += OnPlayerJoined;
+            MultiplayerHooking.OnPlayerLeft  += OnPlayerLeft;
             MelonLogger.Msg("[Net] Fusion found – NPCs are shared with players who have this mod");
         }
         /// <summary>

@@ -300,7 +300,7 @@ namespace NpcVoiceMod
             _german = lang == SpeechLanguage.German ||
                       (lang == SpeechLanguage.Auto &&
                        System.Globalization.CultureInfo.InstalledUICulture.TwoLetterISOLanguageName == "de");
-            _lang = lang == SpeechLanguage.Auto ? (_german ? "de" : "en") : (_german ? "de" : "en");
+            _lang = _german ? "de" : "en";
 
             try
             {
